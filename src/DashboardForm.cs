@@ -480,13 +480,13 @@ internal sealed class DashboardForm : WinForms.Form
         // Letters are upper-cased as they are entered, so the code sent for activation is upper
         // case.
         licenseCodeBox.CharacterCasing = WinForms.CharacterCasing.Upper;
-        licenseCodeBox.PlaceholderText = "RALVOTOR-XXXXXX-XXXXXX-XXXXXX";
+        new WinForms.ToolTip().SetToolTip(licenseCodeBox, "RALVOTOR-XXXXXX-XXXXXX-XXXXXX");
         licenseCodeBox.BackColor = Color.FromArgb(8, 19, 32);
         licenseCodeBox.ForeColor = Color.WhiteSmoke;
 
         licenseDomainBox.Width = 260;
         licenseDomainBox.Height = 30;
-        licenseDomainBox.PlaceholderText = "optional-domain.com";
+        new WinForms.ToolTip().SetToolTip(licenseDomainBox, "optional-domain.com");
         licenseDomainBox.BackColor = Color.FromArgb(8, 19, 32);
         licenseDomainBox.ForeColor = Color.WhiteSmoke;
 
@@ -942,7 +942,7 @@ internal sealed class DashboardForm : WinForms.Form
             licenseActionText.Text = "Updating license...";
             // The stream stays open until the method ends, because StreamContent reads from it
             // while PostAsync sends the request.
-            await using FileStream stream = File.OpenRead(dialog.FileName);
+            using FileStream stream = File.OpenRead(dialog.FileName);
             using MultipartFormDataContent content = new();
             content.Add(new StreamContent(stream), "file", Path.GetFileName(dialog.FileName));
 
