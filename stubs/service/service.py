@@ -82,7 +82,7 @@ def license_activate():
 def license_update():
     if "file" not in request.files:
         return refused("license_file_required", 400)
-    return refused("license_file_refused", 403)
+    return jsonify(error="license_file_refused", http_status=403, file=request.files["file"].filename), 403
 
 
 @app.get("/api/license/folder")

@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text.Json;
 using System.Threading;
 using WinForms = System.Windows.Forms;
 using Xunit;
@@ -38,9 +39,6 @@ public sealed class App : IDisposable
             if (probe.Connected) throw new InvalidOperationException("A service already answers on 127.0.0.1:5443; stop it before the tests.");
         }
         Directory.CreateDirectory(Path.Combine(Data, "quarantine"));
-        File.WriteAllText(Path.Combine(Data, "quarantine", "evil.exe"), "evil");
-        File.WriteAllText(Path.Combine(Data, "quarantine", "bad.dll"), "bad bytes");
-        File.WriteAllText(Path.Combine(Data, "quarantine.json"), $"{{\"evil.exe\": \"{Restored("evil.exe")}\", \"bad.dll\": \"{Restored("bad.dll")}\"}}");
         File.WriteAllLines(Path.Combine(Data, "threats.jsonl"), new[]
         {
             "{\"time\": \"12:00:01\", \"level\": \"low\", \"action\": \"scan\", \"event_type\": \"scan_started\", \"details\": \"Full scan\"}",
@@ -54,6 +52,18 @@ public sealed class App : IDisposable
         ui.Start();
         Form = WaitFor(() => WinForms.Application.OpenForms.OfType<DashboardForm>().FirstOrDefault());
         StartupAlert = CloseBox("Peldarex Threat Detected");
+        // Tests refresh through the form's own buttons; only the timer's own test lets it run.
+        On(() => Get<WinForms.Timer>("refreshTimer").Stop());
+    }
+
+    /// <summary>Puts a file into the service's quarantine, recording where it came from.</summary>
+    public void Quarantine(string name, string content = "x")
+    {
+        string index = Path.Combine(Data, "quarantine.json");
+        Dictionary<string, string> origins = File.Exists(index) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(index))! : new();
+        origins[name] = Restored(name);
+        File.WriteAllText(Path.Combine(Data, "quarantine", name), content);
+        File.WriteAllText(index, JsonSerializer.Serialize(origins));
     }
 
     public string Restored(string name) => Path.Combine(Data, "restored", name);
@@ -69,13 +79,30 @@ public sealed class App : IDisposable
 
     public static object? Call(object? owner, string method, params object[] args) => typeof(DashboardForm).GetMethod(method, Members)!.Invoke(owner, args);
 
-    /// <summary>Clicks the button or menu entry of the main window whose text is given.</summary>
-    public void Press(string text) => Later(() =>
+    /// <summary>
+    /// Clicks a button on the given tab, selecting that tab first as a user would; without a tab, a
+    /// header button, else a menu entry of the main window.
+    /// </summary>
+    public void Press(string text, string? tab = null) => Later(() =>
     {
-        WinForms.Control? button = Controls(Form).FirstOrDefault(c => c is WinForms.Button && c.Text == text);
-        if (button is not null) ((WinForms.Button)button).PerformClick();
+        WinForms.TabControl tabs = Get<WinForms.TabControl>("tabs");
+        if (tab is not null) tabs.SelectedTab = tabs.TabPages[tab];
+        WinForms.Control scope = tab is null ? Get<WinForms.Control>("clockText").Parent.Parent : tabs.TabPages[tab];
+        WinForms.Button? button = Controls(scope).OfType<WinForms.Button>().FirstOrDefault(b => b.Text == text);
+        if (button is not null) button.PerformClick();
         else Items(Form.MainMenuStrip!.Items).First(i => i.Text == text).PerformClick();
     });
+
+    /// <summary>Types a path into the open file dialog with this title and presses its Open button.</summary>
+    public void ChooseFile(string title, string path)
+    {
+        WinForms.Form dialog = WaitFor(() => On(() => WinForms.Application.OpenForms.Cast<WinForms.Form>().FirstOrDefault(f => f.Text == title)));
+        dialog.BeginInvoke(new Action(() =>
+        {
+            Controls(dialog).OfType<WinForms.ComboBox>().First(c => c.GetType() == typeof(WinForms.ComboBox) && c.DropDownStyle == WinForms.ComboBoxStyle.DropDown).Text = path;
+            Controls(dialog).OfType<WinForms.Button>().First(b => b.Text.Replace("&", "") == "Open").PerformClick();
+        }));
+    }
 
     public void Tray(string text, WinForms.Form? form = null) => Later(() =>
         Get<WinForms.NotifyIcon>("trayIcon", form).ContextMenuStrip.Items.Cast<WinForms.ToolStripItem>().First(i => i.Text == text).PerformClick());
