@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using WinForms = System.Windows.Forms;
 using Xunit;
 
@@ -37,6 +38,28 @@ public sealed class ServiceTests(App app)
         Assert.Equal(Color.FromArgb(130, 255, 160), app.On(() => app.Get<WinForms.Control>("serviceStatus").ForeColor));
         Assert.Contains("\n  \"version\": \"stand-in 1.0\"", app.Text("healthText"));
         Assert.EndsWith("| Python engine version: stand-in 1.0", app.Text("versionText"));
+    }
+
+    [Fact]
+    public void AStoppedServiceShowsNotConnectedQuietlyUntilTheFormStartsItAgain()
+    {
+        Process old = app.Get<Process>("backendProcess");
+        old.Kill();
+        old.WaitForExit();
+        WinForms.Timer timer = app.Get<WinForms.Timer>("refreshTimer");
+        app.On(timer.Start);
+        App.WaitFor(() => app.Text("threatSummary") == "Threat API unavailable.");
+        app.On(timer.Stop);
+        Assert.Equal("Status: not connected", app.Text("serviceStatus"));
+        Assert.Equal(Color.FromArgb(255, 145, 130), app.On(() => app.Get<WinForms.Control>("serviceStatus").ForeColor));
+        Assert.EndsWith("| Python engine version: service unavailable", app.Text("versionText"));
+        Assert.Empty(app.Boxes());
+
+        Task start = app.On(() => (Task)App.Call(app.Form, "EnsureBackendAsync")!);
+        App.WaitFor(() => start.IsCompleted);
+        Assert.NotSame(old, app.Get<Process>("backendProcess"));
+        app.Press("Refresh API", "Settings");
+        App.WaitFor(() => app.Text("serviceStatus") == "Status: ok");
     }
 
     [Fact]
