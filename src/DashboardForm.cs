@@ -69,7 +69,7 @@ internal sealed class DashboardForm : WinForms.Form
     private readonly WinForms.NotifyIcon trayIcon = new();
     /// <summary>
     /// Once InitializeAsync has run, it fires every 5000 ms and starts a quiet RefreshAllAsync that
-    /// shows no error boxes.
+    /// shows no error boxes, unless a refresh is still running.
     /// </summary>
     private readonly System.Windows.Forms.Timer refreshTimer = new();
     private readonly System.Windows.Forms.Timer clockTimer = new();
@@ -88,6 +88,11 @@ internal sealed class DashboardForm : WinForms.Form
     /// early exit while waiting. Closing the form does not stop this process.
     /// </summary>
     private Process? backendProcess;
+    /// <summary>
+    /// True while RefreshAllAsync runs, which may be long: a threat alert box or a slow request
+    /// holds it. Timer ticks skip their refresh meanwhile.
+    /// </summary>
+    private bool refreshing;
     private bool voiceOn;
     private bool fullscreen;
     /// <summary>
@@ -679,7 +684,7 @@ internal sealed class DashboardForm : WinForms.Form
         refreshTimer.Interval = 5000;
         // Timer refreshes pass false so that a stopped service does not raise an error box every
         // five seconds. The tick handler is wired here only once, because Load runs once.
-        refreshTimer.Tick += async (_, _) => await RefreshAllAsync(false);
+        refreshTimer.Tick += async (_, _) => { if (!refreshing) await RefreshAllAsync(false); };
         refreshTimer.Start();
         clockTimer.Interval = 1000;
         clockTimer.Tick += (_, _) => UpdateClock();
@@ -825,11 +830,13 @@ internal sealed class DashboardForm : WinForms.Form
     /// </summary>
     private async Task RefreshAllAsync(bool showErrors)
     {
+        refreshing = true;
         await LoadHealthAsync(showErrors);
         await LoadVoiceAsync(showErrors);
         await LoadLicenseAsync(showErrors);
         await LoadQuarantineAsync(showErrors);
         await LoadThreatsAsync(showErrors);
+        refreshing = false;
     }
 
     /// <summary>

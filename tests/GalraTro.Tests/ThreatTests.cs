@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text.Json;
 using WinForms = System.Windows.Forms;
@@ -23,6 +24,24 @@ public sealed class ThreatTests(App app)
         Assert.Equal(new[] { "12:00:01", "low", "scan", "scan_started", "Full scan" }, rows[0]);
         Assert.Equal(new[] { "12:00:02", "high", "malware", "malware", "/tmp/evil.exe" }, rows[1]);
         Assert.Empty(app.Boxes());
+    }
+
+    [Fact]
+    public void TimerTicksWhileAnAlertIsOpenStartNoSecondRefresh()
+    {
+        string log = Path.Combine(app.Data, "threats.jsonl");
+        string[] before = File.ReadAllLines(log);
+        File.AppendAllLines(log, new[] { "{\"time\": \"12:00:04\", \"level\": \"high\"}", "{\"time\": \"12:00:05\", \"level\": \"critical\"}" });
+        WinForms.Timer timer = app.Get<WinForms.Timer>("refreshTimer");
+        app.On(() => { timer.Interval = 300; timer.Start(); });
+        App.WaitFor(() => app.Boxes().Count);
+        System.Threading.Thread.Sleep(1500);
+        Assert.Single(app.Boxes());
+        Assert.Contains("HIGH", app.CloseBox("Peldarex Threat Detected"));
+        Assert.Contains("CRITICAL", app.CloseBox("Peldarex Threat Detected"));
+        app.On(() => { timer.Stop(); timer.Interval = 5000; });
+        App.WaitFor(() => app.On(() => app.Get<WinForms.ListView>("threatList").Items.Count == 4 && app.Text("threatSummary") == "Threat events: 4"));
+        File.WriteAllLines(log, before);
     }
 
     [Fact]
