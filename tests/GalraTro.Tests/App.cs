@@ -46,6 +46,8 @@ public sealed class App : IDisposable
             "{\"time\": \"12:00:03\", \"level\": \"low\", \"event_type\": \"heartbeat\"}"
         });
         Environment.SetEnvironmentVariable("PELDAREX_DATA", Data);
+        // Mono's file dialog opens on the desktop folder and stops on a box when that is missing.
+        Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Data);
 
         ui = new Thread(() => typeof(DashboardForm).Assembly.EntryPoint!.Invoke(null, null));
         ui.SetApartmentState(ApartmentState.STA);
