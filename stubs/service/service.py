@@ -38,8 +38,8 @@ PAGE = """<!doctype html>
 """
 
 
-def refused(error, status):
-    return jsonify(error=error, http_status=status), status
+def refused(error, status, **extra):
+    return jsonify(error=error, http_status=status, **extra), status
 
 
 def read_index():
@@ -82,7 +82,7 @@ def license_activate():
 def license_update():
     if "file" not in request.files:
         return refused("license_file_required", 400)
-    return jsonify(error="license_file_refused", http_status=403, file=request.files["file"].filename), 403
+    return refused("license_file_refused", 403, file=request.files["file"].filename)
 
 
 @app.get("/api/license/folder")
